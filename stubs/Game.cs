@@ -24,8 +24,6 @@ public class Localization
     public readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
 
     public void AddWord(string key, string word) => m_words[key] = word;
-
-    public string Localize(string text) => text.StartsWith("$") && m_words.TryGetValue(text.Substring(1), out string word) ? word : text;
 }
 
 public class ZDO
@@ -52,7 +50,7 @@ public class ItemDrop : MonoBehaviour
     public void Save() => GetComponent<ZNetView>().m_zdo.Set("durability", (int)m_itemData.m_durability);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name) + "\n[E] Pick up";
+    public string GetHoverText() => m_itemData.m_shared.m_name + "\n[E] Pick up";
 
     public class ItemData
     {

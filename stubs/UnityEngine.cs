@@ -17,7 +17,6 @@ namespace UnityEngine
         {
             T clone = Instantiate(original, (Transform)null);
             (clone as GameObject).transform.position = position;
-            (clone as GameObject).transform.rotation = rotation;
             return clone;
         }
 
@@ -83,7 +82,6 @@ namespace UnityEngine
     public class Transform : Component
     {
         public Vector3 position;
-        public Quaternion rotation;
         public Transform parent;
         readonly List<Transform> children = new List<Transform>();
 
