@@ -4,7 +4,7 @@ using UnityEngine;
 namespace KeyDoor
 {
     [HarmonyPatch(typeof(Terminal), nameof(Terminal.InputText))]
-    static class ADMINCOMMANDS
+    static class AdminCommands
     {
         private const string Command = "spawnadminkey ";
         private static bool Prefix(Terminal __instance)

@@ -72,7 +72,7 @@ namespace KeyDoor
         }
         [HarmonyPatch(typeof(KeyHints), nameof(KeyHints.UpdateHints))]
 
-        private static class KeyHints_Update_Patch
+        private static class KeyHints_UpdateHints_Patch
         {
             private static void Postfix()
             {
@@ -214,7 +214,7 @@ namespace KeyDoor
             }
         }
         [HarmonyPatch(typeof(WearNTear), nameof(WearNTear.Remove))]
-        private static class WearNTear_Damage_Patch_Remove
+        private static class WearNTear_Remove_Patch
         {
             private static void GetKeys(List<ItemDrop.ItemData> items)
             {
@@ -262,7 +262,7 @@ namespace KeyDoor
         }
 
         [HarmonyPatch(typeof(Player), nameof(Player.PlacePiece))]
-        private static class TSP
+        private static class Player_PlacePiece_Patch
         {
             private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
             {
@@ -301,7 +301,7 @@ namespace KeyDoor
         }
         [HarmonyPriority(Priority.Last)]
         [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.Awake))]
-        public static class DB_Patch
+        public static class ObjectDB_Awake_Patch
         {
             private static void Postfix()
             {
@@ -311,7 +311,7 @@ namespace KeyDoor
         
         [HarmonyPriority(Priority.Last)]
         [HarmonyPatch(typeof(ObjectDB), nameof(ObjectDB.CopyOtherDB))]
-        public static class DB_Patch2
+        public static class ObjectDB_CopyOtherDB_Patch
         {
             private static void Postfix()
             {
@@ -336,7 +336,7 @@ namespace KeyDoor
 
 
         [HarmonyPatch]
-        private static class ItemData__Patch_Tooltip
+        private static class ItemData_GetTooltip_Patch
         {
             private static MethodBase TargetMethod()
             {
