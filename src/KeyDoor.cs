@@ -89,33 +89,33 @@ namespace KeyDoor
         }
         internal static void CreateKeyWithId(KeyType type, int id, Vector3 pos, bool push)
         {
-            Quaternion quaternion = Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f);
+            Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0, 360), 0f);
             Vector3 offset = (push ? UnityEngine.Random.insideUnitSphere * 0.75f : Vector3.zero);
-            GameObject gameObject = UnityEngine.Object.Instantiate(type == KeyType.Default ? Key : KeyAdmin, pos + offset, quaternion);
-            Rigidbody component = gameObject.GetComponent<Rigidbody>();
-            if (component)
+            GameObject gameObject = UnityEngine.Object.Instantiate(type == KeyType.Default ? Key : KeyAdmin, pos + offset, rotation);
+            Rigidbody rigidbody = gameObject.GetComponent<Rigidbody>();
+            if (rigidbody)
             {
-                Vector3 a = UnityEngine.Random.insideUnitSphere;
-                if (a.y < 0f)
+                Vector3 force = UnityEngine.Random.insideUnitSphere;
+                if (force.y < 0f)
                 {
-                    a.y = 0f - a.y;
+                    force.y = 0f - force.y;
                 }
                 if (push)
                 {
-                    component.AddForce(a * 5f, ForceMode.VelocityChange);
+                    rigidbody.AddForce(force * 5f, ForceMode.VelocityChange);
                 }
             }
-            ItemDrop component2 = gameObject.GetComponent<ItemDrop>();
-            component2.m_itemData.m_durability = id;
-            component2.Save();
+            ItemDrop itemDrop = gameObject.GetComponent<ItemDrop>();
+            itemDrop.m_itemData.m_durability = id;
+            itemDrop.Save();
         }
         private static void PlacedPiece(GameObject obj)
         {
-            Piece component = obj.GetComponent<Piece>();
-            if ((bool)component && obj.GetComponent<Door>() && Input.GetKey(KeyCode.LeftAlt))
+            Piece piece = obj.GetComponent<Piece>();
+            if ((bool)piece && obj.GetComponent<Door>() && Input.GetKey(KeyCode.LeftAlt))
             {
                 int num= UnityEngine.Random.Range(1,MaxRandomValue);
-                component.m_nview.m_zdo.Set("KGdoorValue", num);
+                piece.m_nview.m_zdo.Set("KGdoorValue", num);
                 CreateKeyWithId(KeyType.Default, num, Player.m_localPlayer.transform.position, push: false);
                 MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "<color=cyan>Key Door Created</color>");
             }
@@ -134,18 +134,18 @@ namespace KeyDoor
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.SetupDragItem))]
         private static class InventoryGui_SetupDragItem_Patch
         {
-            private static bool DEBUG;
+            private static bool cancellingDrag;
 
             private static void SafeCancelDrag()
             {
-                DEBUG = true;
+                cancellingDrag = true;
                 InventoryGui.instance.SetupDragItem(null, null, 0);
-                DEBUG = false;
+                cancellingDrag = false;
             }
 
             private static void Postfix(InventoryGui __instance)
             {
-                if (DEBUG) return;
+                if (cancellingDrag) return;
                 if (__instance.m_dragGo &&
                     __instance.m_dragItem.m_shared.m_name == "$kgDoorKey" &&
                     Input.GetKey(KeyCode.LeftAlt))
