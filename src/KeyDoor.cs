@@ -30,8 +30,8 @@ namespace KeyDoor
 
             Key = asset.LoadAsset<GameObject>("kgDoorKey");
             KeyAdmin = asset.LoadAsset<GameObject>("kgDoorKeyAdmin");
-            Key.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxDurability = 10000000;
-            KeyAdmin.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxDurability = 10000000;
+            Key.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxDurability = MaxRandomValue;
+            KeyAdmin.GetComponent<ItemDrop>().m_itemData.m_shared.m_maxDurability = MaxRandomValue;
             Key.GetComponent<ItemDrop>().m_itemData.m_shared.m_description += "\n<color=cyan>Left Alt + Click => make duplicate of this key for 1 Iron</color>";
             MethodInfo AddWordcall =
                 AccessTools.Method(typeof(Localization), nameof(Localization.AddWord), new Type[]
@@ -40,7 +40,7 @@ namespace KeyDoor
             AddWordcall.Invoke(Localization.instance, new object[]{ "kgDoorKey", "Door Key" });
             AddWordcall.Invoke(Localization.instance, new object[] { "kgDoorKeyAdmin", "Door Key (Unique)" });
             
-            new Harmony("kgKeyDoors").PatchAll();
+            new Harmony(GUID).PatchAll();
         }
         internal enum KeyType
         {
@@ -98,7 +98,7 @@ namespace KeyDoor
                 Vector3 force = UnityEngine.Random.insideUnitSphere;
                 if (force.y < 0f)
                 {
-                    force.y = 0f - force.y;
+                    force.y = -force.y;
                 }
                 if (push)
                 {
@@ -112,7 +112,7 @@ namespace KeyDoor
         private static void PlacedPiece(GameObject obj)
         {
             Piece piece = obj.GetComponent<Piece>();
-            if ((bool)piece && obj.GetComponent<Door>() && Input.GetKey(KeyCode.LeftAlt))
+            if (piece && obj.GetComponent<Door>() && Input.GetKey(KeyCode.LeftAlt))
             {
                 int num= UnityEngine.Random.Range(1,MaxRandomValue);
                 piece.m_nview.m_zdo.Set("KGdoorValue", num);
@@ -158,7 +158,7 @@ namespace KeyDoor
                     }
                     Player.m_localPlayer.m_inventory.RemoveItem("$item_iron", 1);
                     CreateKeyWithId(KeyType.Default, (int)__instance.m_dragItem.m_durability, Player.m_localPlayer.transform.position, false);
-                    MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, $"<color=cyan>Key Duplicate Created</color>");
+                    MessageHud.instance.ShowMessage(MessageHud.MessageType.TopLeft, "<color=cyan>Key Duplicate Created</color>");
                     SafeCancelDrag();
                 }
             }
@@ -270,7 +270,7 @@ namespace KeyDoor
                 List<CodeInstruction> list = instructions.ToList();
                 for (int i = 0; i < list.Count; i++)
                 {
-                    if (!(list[i].operand == null) && list[i].operand.ToString() ==
+                    if (list[i].operand != null && list[i].operand.ToString() ==
                         "UnityEngine.GameObject Instantiate[GameObject](UnityEngine.GameObject, UnityEngine.Vector3, UnityEngine.Quaternion)")
                     {
                         list.InsertRange(i + 2, new[]
