@@ -233,8 +233,6 @@ public class InventoryGui : MonoBehaviour
     public static InventoryGui instance;
     public GameObject m_dragGo;
     public ItemDrop.ItemData m_dragItem;
-    public Inventory m_dragInventory;
-    public int m_dragAmount;
 
     void Awake() => instance = this;
 
@@ -242,8 +240,6 @@ public class InventoryGui : MonoBehaviour
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         m_dragItem = item;
-        m_dragInventory = inventory;
-        m_dragAmount = amount;
         m_dragGo = item == null ? null : new GameObject("DragItem");
     }
 }
